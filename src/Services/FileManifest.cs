@@ -107,7 +107,7 @@ public class FileManifest : IDisposable
     /// <summary>
     /// Loads the entire manifest into memory for fast change detection during scans.
     /// </summary>
-    public Dictionary<string, (long size, DateTime modified)> LoadAll()
+    public Dictionary<string, (long Size, DateTime LastModified)> LoadAll()
     {
         // Lookups ignore case to match Windows paths, so two stored paths differing only in case
         // collapse to one entry, the later row winning.

@@ -89,7 +89,7 @@ public partial class ActionEditorDialog : Window
         // SelectionChanged can fire while XAML is still loading, before the panels exist.
         if (pnlIni is null || pnlProgram is null) return;
 
-        if (cboType.SelectedIndex == (int)PostBackupActionType.EditIni)
+        if (cboType.SelectedIndex == (int)PostBackupActionType.WriteIni)
         {
             pnlIni.Visibility = Visibility.Visible;
             pnlProgram.Visibility = Visibility.Collapsed;
@@ -158,7 +158,7 @@ public partial class ActionEditorDialog : Window
         {
             // With no name given, an INI action of section "Main", key "Path" becomes "Main/Path";
             // a program action takes the file name of its path.
-            Action.Name = Action.ActionType == PostBackupActionType.EditIni
+            Action.Name = Action.ActionType == PostBackupActionType.WriteIni
                 ? $"{Action.Section}/{Action.Key}"
                 : Path.GetFileName(Action.Program);
         }

@@ -74,7 +74,7 @@ public partial class ProfileEditorDialog : Window
             lines.Add("• May be skipped when locked: " + string.Join(", ", _config.SkipIfLockedPatterns));
 
         foreach (var action in _config.PostBackupActions)
-            lines.Add(action.ActionType == PostBackupActionType.EditIni
+            lines.Add(action.ActionType == PostBackupActionType.WriteIni
                 ? $"• Post-backup: write [{action.Section}] {action.Key}={action.Value} to {action.FilePath}"
                 : $"• Post-backup: run {action.Program} {action.Arguments}".TrimEnd());
 

@@ -160,9 +160,9 @@ public partial class ProfilesDialog : Window
 
 		foreach (var a in p.PostBackupActions)
 		{
-			// Any action type other than WriteIniValue is described as running a program. TrimEnd
+			// Any action type other than WriteIni is described as running a program. TrimEnd
 			// removes the trailing space left when Arguments is empty.
-			lines.Add(a.ActionType == ActionType.WriteIniValue
+			lines.Add(a.ActionType == PostBackupActionType.WriteIni
 				? $"• After a {Trigger(a.Trigger)} backup, writes [{a.Section}] {a.Key}={a.Value} to {Where(a)}"
 				: $"• After a {Trigger(a.Trigger)} backup, runs {a.Program} {a.Arguments}".TrimEnd());
 		}
