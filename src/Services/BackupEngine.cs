@@ -829,6 +829,7 @@ public class BackupEngine
 
     private void Log(LogLevel level, string message)
     {
+        RunLog.Write(level, message);
         LogGenerated?.Invoke(this, new BackupLogEntry { Level = level, Message = message });
     }
 
@@ -837,7 +838,7 @@ public class BackupEngine
     private void LogCopy(string relativePath, CopyResult result)
     {
         // Copies that needed a retry or shared read are always logged, whatever the verbose limit.
-        if (result.Strategy != CopyStrategy.Plain)
+        if (result.Strategy != CopyStrategy.Direct)
         {
             Log(LogLevel.Warning, result.Strategy == CopyStrategy.Retried
                 ? $"Copied after retrying (file was in use): {relativePath}"
