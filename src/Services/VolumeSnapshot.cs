@@ -31,7 +31,8 @@ public sealed class VolumeSnapshot : IDisposable
             var volumes = sources
                 .Where(Directory.Exists)
                 .Select(s => Path.GetPathRoot(Path.GetFullPath(s))!)
-                .Where(root => root.Length > 0 && new DriveInfo(root).DriveType == DriveType.Fixed)
+                // A network share (\\server\share) has no shadow copy of ours; it is read live.
+                .Where(root => !root.StartsWith(@"\\") && new DriveInfo(root).DriveType == DriveType.Fixed)
                 .Distinct(StringComparer.OrdinalIgnoreCase);
 
             foreach (var volume in volumes)
