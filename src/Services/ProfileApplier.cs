@@ -78,8 +78,7 @@ public static class ProfileApplier
         foreach (var action in profile.PostBackupActions)
         {
             var files = FilePaths(action, config);
-            var template = Copy<PostBackupAction>(action);
-            foreach (var added in config.PostBackupActions.Where(a => Unchanged(a, template, files)).ToList())
+            foreach (var added in config.PostBackupActions.Where(a => Unchanged(a, action, files)).ToList())
             {
                 config.PostBackupActions.Remove(added);
                 result.Changes.Add($"Removes the post-backup action \"{added.Name}\"");
@@ -190,7 +189,7 @@ public static class ProfileApplier
             : Same(a.Program, b.Program) && Same(a.Arguments, b.Arguments));
 
     // The profile's action as Apply put it in: the file any of its known places, the rest as is.
-    private static bool Unchanged(PostBackupAction a, PostBackupAction template, List<string> files) =>
+    private static bool Unchanged(PostBackupAction a, ProfileAction template, List<string> files) =>
         a.ActionType == template.ActionType && a.Trigger == template.Trigger && a.Name == template.Name &&
         (a.ActionType != PostBackupActionType.WriteIni || files.Contains(a.FilePath, StringComparer.OrdinalIgnoreCase)) &&
         a.Section == template.Section && a.Key == template.Key && a.Value == template.Value &&
