@@ -283,9 +283,9 @@ public class BackupEngine
                 return false;
             }
 
-            // Manifest is scoped per destination folder; we still want one manifest per destination
-            // so cache invalidation works correctly per target (e.g., when user changes which dest is external).
-            var destKey = $"{Path.GetFullPath(dest.Path).TrimEnd('\\')}|{dest.FullBackup}|{dest.IsExternalDrive}";
+            // Manifest is scoped per destination folder (one per source on each destination), so
+            // cache invalidation works correctly per target (e.g., when user changes which dest is external).
+            var destKey = $"{Path.GetFullPath(destFolder).TrimEnd('\\')}|{dest.FullBackup}|{dest.IsExternalDrive}";
             var manifestPath = FileManifest.PathFor(AppPaths.ManifestsDir, destKey);
             using var manifest = new FileManifest(manifestPath, destKey);
             var prev = manifest.LoadAll();

@@ -76,17 +76,23 @@ public class BackupEngineTests : TempFolder
         Write("src/Shop/index.db");
         var gone = Write("src/Shop/gone.txt");
         var goneTime = File.GetLastWriteTime(gone);
+        // A second source into the same destination must keep its own manifest.
+        var office = Dir("src/Office");
+        Write("src/Office/memo.txt");
+        Write("src/Office/plan.txt");
         var config = Config(source, Path.Combine(Root, "d1"));
+        config.SourceDirectories.Add(office);
         config.AlwaysCopyPatterns.Add("*.db");
 
         Assert.True((await Run(config)).Success);
-        Assert.Equal(["change.txt", "gone.txt", "index.db", "keep.txt"], Copied());
+        Assert.Equal(["change.txt", "gone.txt", "index.db", "keep.txt", "memo.txt", "plan.txt"], Copied());
 
         _log.Clear();
         File.WriteAllText(Path.Combine(source, "change.txt"), "changed");
+        File.WriteAllText(Path.Combine(office, "plan.txt"), "changed");
         File.Delete(gone);
         Assert.True((await Run(config)).Success);
-        Assert.Equal(["change.txt", "index.db"], Copied());
+        Assert.Equal(["change.txt", "index.db", "plan.txt"], Copied());
 
         // The same file, size and date as before: copied again only because the manifest forgot it.
         _log.Clear();
