@@ -14,8 +14,11 @@ public class FileCopierTests : TempFolder
         CopyResult result;
         using (var held = new FileStream(source, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
-            var copy = Task.Run(() => copier.Copy(source, target));
-            await Task.Delay(200);
+            // Released after the copy's first retry (500 ms) and well before its last (1500 ms).
+            var started = new ManualResetEventSlim();
+            var copy = Task.Factory.StartNew(() => { started.Set(); return copier.Copy(source, target); }, TaskCreationOptions.LongRunning);
+            started.Wait();
+            await Task.Delay(700);
             held.Dispose();
             result = await copy;
         }
