@@ -46,6 +46,9 @@ public class BackupEngine
     private bool _shadowCopyUsed;
     private bool _wasCancelled;
 
+    // Folders the scans could not read; their files are in no copy, so the run fails.
+    private readonly HashSet<string> _unreadableFolders = new(StringComparer.OrdinalIgnoreCase);
+
     public event EventHandler<BackupLogEntry>? LogGenerated;
     public event EventHandler<BackupProgressEventArgs>? ProgressChanged;
     public event EventHandler<bool>? BackupCompleted;
@@ -89,6 +92,7 @@ public class BackupEngine
         _runCopiedBytes = 0;
         _shadowCopyUsed = false;
         _wasCancelled = false;
+        _unreadableFolders.Clear();
 
         VolumeSnapshot? snapshot = null;
         var success = true;
@@ -180,6 +184,12 @@ public class BackupEngine
                         failures.Add($"External drive failed: {_config.ExternalDriveDestination.Path}");
                     }
                 }
+            }
+
+            if (_unreadableFolders.Count > 0)
+            {
+                success = false;
+                failures.AddRange(_unreadableFolders.Select(f => $"Folder not readable: {f}"));
             }
 
             _cts.Token.ThrowIfCancellationRequested();
@@ -382,14 +392,20 @@ public class BackupEngine
             foreach (var item in toCopy)
             {
                 if (ct.IsCancellationRequested) break;
-                // Checked here and again inside the task: the loop stops handing out new files
-                // while paused, and a queued task waits before it starts copying. A copy already
-                // in progress still finishes.
-                _pauseEvent.Wait(ct);
-                // A slot is taken before the task is queued, so at most MaxParallelCopies copies
-                // run at once and the loop cannot queue the whole list ahead of them.
-                // MaxParallelCopies must be at least 1; with 0 no slot is ever free.
-                await semaphore.WaitAsync(ct);
+                // A cancel during either wait stops the loop the same way, so the copies already
+                // queued are still awaited below and their records kept.
+                try
+                {
+                    // Checked here and again inside the task: the loop stops handing out new files
+                    // while paused, and a queued task waits before it starts copying. A copy
+                    // already in progress still finishes.
+                    _pauseEvent.Wait(ct);
+                    // A slot is taken before the task is queued, so at most MaxParallelCopies
+                    // copies run at once and the loop cannot queue the whole list ahead of them.
+                    // MaxParallelCopies must be at least 1; with 0 no slot is ever free.
+                    await semaphore.WaitAsync(ct);
+                }
+                catch (OperationCanceledException) { break; }
 
                 var capturedItem = item;
 
@@ -497,7 +513,8 @@ public class BackupEngine
             Log(LogLevel.Info, $"Destination complete: {copied} copied, {skipped} unchanged, {errors} errors");
 
             // Cancellation can land in the window between the last file finishing and WhenAll
-            // returning. Without this, a cancelled run could still report overall success.
+            // returning, or stop the loop above. Without this, a cancelled run could still report
+            // overall success.
             if (ct.IsCancellationRequested)
                 throw new OperationCanceledException(ct);
 
@@ -687,7 +704,11 @@ public class BackupEngine
                 EnumerateFilesRecursive(subDir, exclusions, results, depth + 1, ct);
             }
         }
-        catch (UnauthorizedAccessException) { }
+        catch (UnauthorizedAccessException ex)
+        {
+            Log(LogLevel.Error, $"Cannot read folder {dir.FullName}, its files are not backed up: {ex.Message}");
+            _unreadableFolders.Add(dir.FullName);
+        }
         catch (DirectoryNotFoundException) { }
     }
 
@@ -1016,7 +1037,7 @@ public class BackupEngine
             };
             // The "print" verb uses the shell association for the file type. Without one, Start
             // throws and the catch logs it.
-            System.Diagnostics.Process.Start(psi);
+            System.Diagnostics.Process.Start(psi)?.Dispose();
             Log(LogLevel.Info, "Backup result sent to printer.");
         }
         catch (Exception ex)

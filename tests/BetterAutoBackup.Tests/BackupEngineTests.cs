@@ -194,6 +194,25 @@ public class BackupEngineTests : TempFolder
         Assert.True(engine.LastStatus!.Cancelled);
         Assert.True(engine.LastStatus.CopiedFiles < 20);
         Assert.Contains("Result: FAILED", File.ReadAllText(AppPaths.ResultsLogPath));
+
+        // A cancel while the loop waits for a slot still waits for the copy in flight, which then
+        // lands, counted and recorded, so the next run copies only the other file.
+        var locked = Dir("src/Locked");
+        var held = new[] { Write("src/Locked/a.db"), Write("src/Locked/b.db") }
+            .Select(f => new FileStream(f, FileMode.Open, FileAccess.ReadWrite, FileShare.None)).ToList();
+        config = Config(locked, Path.Combine(Root, "d2"));
+        config.MaxParallelCopies = 1;
+        (engine, success) = await Run(config, (e, entry) =>
+        {
+            if (entry.Message.StartsWith("Scanned ")) _ = Task.Delay(1000).ContinueWith(_ =>
+            {
+                e.Cancel();
+                held.ForEach(h => h.Dispose());
+            });
+        });
+        Assert.False(success);
+        Assert.Equal((true, 1), (engine.LastStatus!.Cancelled, engine.LastStatus.CopiedFiles));
+        Assert.Equal(1, (await Run(config)).Engine.LastStatus!.CopiedFiles);
     }
 
     [Fact]
