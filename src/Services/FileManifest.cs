@@ -43,7 +43,9 @@ public class FileManifest : IDisposable
         _db = new SqliteConnection($"Data Source={dbPath};Pooling=False");
         _db.Open();
 
-        Initialize(identity);
+        // A failed setup or identity check still closes the file.
+        try { Initialize(identity); }
+        catch { _db.Dispose(); throw; }
 
         // The upsert is prepared once and reused by every RecordFile call; only parameter values
         // change.
