@@ -12,7 +12,7 @@ public partial class SettingsDialog : Window
 {
     public BackupConfig Config { get; private set; }
 
-    private readonly List<DestinationViewModel> _destViewModels = new();
+    private readonly ObservableCollection<DestinationViewModel> _destViewModels = new();
     private readonly ObservableCollection<string> _sourceDirectories = new();
     private readonly ObservableCollection<PostBackupAction> _actions = new();
     private readonly ObservableCollection<string> _excludedDirectories = new();
