@@ -21,7 +21,8 @@ public partial class AnimatedBackupLogo : UserControl
     public AnimatedBackupLogo()
     {
         InitializeComponent();
-        Loaded += (_, _) => StartIdleAnimation();
+        // Loaded comes again after each unload; the storyboard already running goes on.
+        Loaded += (_, _) => { if (_activeStoryboard is null) StartIdleAnimation(); };
     }
 
     /// <summary>
@@ -97,11 +98,12 @@ public partial class AnimatedBackupLogo : UserControl
             storyboard.Children.Add(yAnim);
         }
 
-        // Animate arrow
+        // Animate arrow: one reversed 0.9 s pulse fills the 1.8 s cycle, and repeats with the
+        // storyboard. Repeating it forever on its own would make the cycle endless, so the files
+        // would play once and stop.
         var arrowOpacity = new DoubleAnimation(0.3, 0.9, TimeSpan.FromSeconds(0.9))
         {
-            AutoReverse = true,
-            RepeatBehavior = RepeatBehavior.Forever
+            AutoReverse = true
         };
         Storyboard.SetTarget(arrowOpacity, arrow);
         Storyboard.SetTargetProperty(arrowOpacity, new PropertyPath(OpacityProperty));
