@@ -353,16 +353,14 @@ public class BackupEngine
             // time keeps its old record. Only files gone from the source lose theirs.
             manifest.PruneDeleted(livePaths);
 
-            int total = filesToBackup.Count;
-            var toCopyCount = toCopy.Count;
-            Log(LogLevel.Info, $"Scanned {total} files: {toCopyCount} to copy, {skipped} unchanged.");
+            Log(LogLevel.Info, $"Scanned {totalFiles} files: {toCopy.Count} to copy, {skipped} unchanged.");
 
-            if (toCopyCount == 0)
+            if (toCopy.Count == 0)
             {
                 ct.ThrowIfCancellationRequested();
                 // Forced so the UI shows the finished state even if the throttle would drop this
                 // event.
-                ReportProgress(total, total, 0, skipped, 0, "", dest.Path, force: true);
+                ReportProgress(totalFiles, totalFiles, 0, skipped, 0, "", dest.Path, force: true);
                 Log(LogLevel.Success, "Destination is up to date, nothing to copy.");
                 return true;
             }
@@ -407,8 +405,6 @@ public class BackupEngine
                 }
                 catch (OperationCanceledException) { break; }
 
-                var capturedItem = item;
-
                 // CancellationToken.None makes the task always start, so its finally always
                 // releases the semaphore slot taken above. Cancellation is seen inside the lambda
                 // instead.
@@ -418,18 +414,18 @@ public class BackupEngine
                     {
                         _pauseEvent.Wait(ct);
 
-                        var destFileDir = Path.GetDirectoryName(capturedItem.destPath)!;
+                        var destFileDir = Path.GetDirectoryName(item.destPath)!;
                         Directory.CreateDirectory(destFileDir);
 
-                        var result = copier.Copy(capturedItem.snapshotPath, capturedItem.destPath);
+                        var result = copier.Copy(item.snapshotPath, item.destPath);
                         if (result.Ok)
                         {
                             Interlocked.Increment(ref copied);
                             Interlocked.Add(ref copiedBytes, result.Bytes);
                             Interlocked.Increment(ref _runCopiedFiles);
                             Interlocked.Add(ref _runCopiedBytes, result.Bytes);
-                            pendingRecords.Enqueue((capturedItem.relativePath, result.Bytes, result.LastModified));
-                            LogCopy(capturedItem.relativePath, result);
+                            pendingRecords.Enqueue((item.relativePath, result.Bytes, result.LastModified));
+                            LogCopy(item.relativePath, result);
                         }
                         else
                         {
@@ -439,16 +435,16 @@ public class BackupEngine
                             // "success with 0 errors" means every file copied.
                             var tolerate = result.Outcome == CopyOutcome.Locked &&
                                            Glob.MatchesNameOrPath(_config.SkipIfLockedPatterns,
-                                               Path.GetFileName(capturedItem.relativePath), capturedItem.relativePath);
+                                               Path.GetFileName(item.relativePath), item.relativePath);
 
                             _uncopied.Add(new UncopiedFile(
-                                capturedItem.relativePath, dest.Path,
+                                item.relativePath, dest.Path,
                                 result.Error ?? "unknown", tolerate));
 
                             if (tolerate)
                             {
                                 Interlocked.Increment(ref tolerated);
-                                Log(LogLevel.Skipped, $"Skipped (locked, allowed): {capturedItem.relativePath}");
+                                Log(LogLevel.Skipped, $"Skipped (locked, allowed): {item.relativePath}");
                             }
                             else
                             {
@@ -456,7 +452,7 @@ public class BackupEngine
                                 var hint = result.Outcome == CopyOutcome.Locked && copyingLive
                                     ? ", run the backup as administrator so open files can be shadow-copied"
                                     : "";
-                                Log(LogLevel.Error, $"Failed: {capturedItem.relativePath}, {result.Error}{hint}");
+                                Log(LogLevel.Error, $"Failed: {item.relativePath}, {result.Error}{hint}");
                             }
                         }
                     }
@@ -467,8 +463,8 @@ public class BackupEngine
                     catch (Exception ex)
                     {
                         Interlocked.Increment(ref errors);
-                        _uncopied.Add(new UncopiedFile(capturedItem.relativePath, dest.Path, ex.Message, false));
-                        Log(LogLevel.Error, $"Failed: {capturedItem.relativePath}, {ex.Message}");
+                        _uncopied.Add(new UncopiedFile(item.relativePath, dest.Path, ex.Message, false));
+                        Log(LogLevel.Error, $"Failed: {item.relativePath}, {ex.Message}");
                     }
                     finally
                     {
@@ -479,7 +475,7 @@ public class BackupEngine
                         // copied and errors are read without Interlocked, so a progress event may
                         // show counts that are a step behind. The forced report after WhenAll
                         // carries the final figures.
-                        ReportProgress(total, skipped + p, copied, skipped, errors, capturedItem.relativePath, dest.Path,
+                        ReportProgress(totalFiles, skipped + p, copied, skipped, errors, item.relativePath, dest.Path,
                             bytesTotal: bytesToCopy, bytesCopied: Interlocked.Read(ref copiedBytes));
                         semaphore.Release();
                     }
@@ -509,7 +505,7 @@ public class BackupEngine
                 manifest.RecordFile(rec.Path, rec.Size, rec.Time);
             manifest.EndBatch();
 
-            ReportProgress(total, total, copied, skipped, errors, "", dest.Path, force: true);
+            ReportProgress(totalFiles, totalFiles, copied, skipped, errors, "", dest.Path, force: true);
             Log(LogLevel.Info, $"Destination complete: {copied} copied, {skipped} unchanged, {errors} errors");
 
             // Cancellation can land in the window between the last file finishing and WhenAll
@@ -553,7 +549,7 @@ public class BackupEngine
         // above is only for the log.
         var extDest = new BackupDestination
         {
-            Path = Path.Combine(destPath, dayName),
+            Path = dayPath,
             FullBackup = _config.ExternalDriveDestination.FullBackup,
             IsExternalDrive = true
         };
