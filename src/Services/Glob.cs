@@ -63,7 +63,7 @@ public static class Glob
     /// pattern's form. A pattern containing '/' or '\' is matched against the relative path;
     /// otherwise only the filename is considered.
     /// </summary>
-    public static bool MatchesNameOrPath(System.Collections.Generic.IEnumerable<string> patterns, string fileName, string relativePath)
+    public static bool MatchesNameOrPath(IEnumerable<string> patterns, string fileName, string relativePath)
     {
         if (patterns == null) return false;
         foreach (var raw in patterns)
